@@ -188,12 +188,12 @@ public sealed class ProductAdapter : IProductAdapter
  private static ToolResult ExtensionReport(Target? target)
  {
   // Accepts a PROFILE target, which reads its Extensions subfolder, or an EXTENSION target, which
-  // uses the selected folder itself as the root.
+  // reports only the selected extension folder.
   if(target is null||!Directory.Exists(target.Path))return new(false,"Select a browser profile or extension finding first.","");
   string root=target.Kind=="EXTENSION"?target.Path:Path.Combine(target.Path,"Extensions");if(!Directory.Exists(root))return new(false,"No Chromium extension folder exists for the selected target.","");
   // Uses the same pick-the-last-version-folder rule as the scan, capped at 1000 folders. Each
   // entry keeps the folder path so it can be matched back to disk.
-  var items=new List<object>();foreach(string direct in SafeDirectories(root).Take(1000)){string? version=SafeDirectories(direct).OrderByDescending(x=>x,StringComparer.OrdinalIgnoreCase).FirstOrDefault();var m=Manifest(version is null?null:Path.Combine(version,"manifest.json"));items.Add(new{Id=Path.GetFileName(direct),m.Name,m.Version,m.Permissions,Path=direct});}
+  var items=new List<object>();foreach(string direct in (target.Kind=="EXTENSION"?new[]{root}:SafeDirectories(root)).Take(1000)){string? version=SafeDirectories(direct).OrderByDescending(x=>x,StringComparer.OrdinalIgnoreCase).FirstOrDefault();var m=Manifest(version is null?null:Path.Combine(version,"manifest.json"));items.Add(new{Id=Path.GetFileName(direct),m.Name,m.Version,m.Permissions,Path=direct});}
   return WriteJson("extensions",target.Browser,items);
  }
  private static ToolResult PolicyReport(Target? target)
