@@ -78,17 +78,17 @@ public class JobTests
  }
 
  [Theory]
- [InlineData("open-settings","Chrome",@"Google\Chrome\Application","chrome://settings")]
- [InlineData("open-extensions","Firefox",@"..\..\Program Files\Mozilla Firefox","about:addons")]
- [InlineData("open-privacy","Opera",@"Programs\Opera","opera://settings/privacy")]
- [InlineData("open-site-settings","Chrome",@"Google\Chrome\Application","chrome://settings/content")]
- [InlineData("open-downloads","Firefox",@"..\..\Program Files\Mozilla Firefox","about:downloads")]
- [InlineData("private-window","Chrome",@"Google\Chrome\Application","--incognito")]
- [InlineData("private-window","Opera",@"Programs\Opera","--private")]
- [InlineData("private-window","Firefox",@"..\..\Program Files\Mozilla Firefox","-private-window")]
+ [InlineData("open-settings","Chrome",".local/share/Google/Chrome/Application","chrome://settings")]
+ [InlineData("open-extensions","Firefox","Program Files/Mozilla Firefox","about:addons")]
+ [InlineData("open-privacy","Opera",".local/share/Programs/Opera","opera://settings/privacy")]
+ [InlineData("open-site-settings","Chrome",".local/share/Google/Chrome/Application","chrome://settings/content")]
+ [InlineData("open-downloads","Firefox","Program Files/Mozilla Firefox","about:downloads")]
+ [InlineData("private-window","Chrome",".local/share/Google/Chrome/Application","--incognito")]
+ [InlineData("private-window","Opera",".local/share/Programs/Opera","--private")]
+ [InlineData("private-window","Firefox","Program Files/Mozilla Firefox","-private-window")]
  public void Open_tools_start_the_browser_with_its_page_or_flag(string tool,string browser,string folder,string argument)
  {
-  string log=Path.Combine(Local,folder.Replace('\\','/'),"opened.log");File.Delete(log);
+  string log=Path.Combine(Home,folder,"opened.log");File.Delete(log);
   Assert.True(Run(tool,Row("Browsers",browser)).Success);
   for(int i=0;i<100&&!File.Exists(log);i++)Thread.Sleep(50);
   Assert.EndsWith("exe "+argument,File.ReadAllText(log).Trim());
