@@ -229,9 +229,11 @@ public sealed class ProductAdapter : IProductAdapter
   // Each destination is the sanitized relative path, so nested caches cannot collide inside one
   // quarantine folder. For example, "Service Worker\CacheStorage" becomes
   // "Service_Worker_CacheStorage".
-  foreach(string source in CacheDirectories(target.Path).Where(Directory.Exists)){string destination=Path.Combine(folder,Safe(Path.GetRelativePath(target.Path,source)));Directory.Move(source,destination);moves.Add(new(source,destination));}
-  // restore.json is written only after the moves. A quarantine folder with no record is not
-  // counted by the scan and cannot be picked by RestoreLatest.
+  // If a move fails, restore.json is still written for the folders already moved, so RestoreLatest
+  // can bring them back, and the error is passed on.
+  try{foreach(string source in CacheDirectories(target.Path).Where(Directory.Exists)){string destination=Path.Combine(folder,Safe(Path.GetRelativePath(target.Path,source)));Directory.Move(source,destination);moves.Add(new(source,destination));}}catch when(moves.Count>0){SaveRestore(folder,moves);throw;}
+  // Otherwise restore.json is written only after the moves. A quarantine folder with no record is
+  // not counted by the scan and cannot be picked by RestoreLatest.
   if(moves.Count==0)return new(false,"No supported cache folders were found.","");SaveRestore(folder,moves);return new(true,$"Quarantined {moves.Count} cache folders.",folder);
  }
  /// <summary>
