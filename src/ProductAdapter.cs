@@ -69,8 +69,8 @@ public sealed class ProductAdapter : IProductAdapter
     ScanPolicies(snapshot,browser);
    }
    // If the key or its value is absent, the finding shows "Unavailable" instead of failing.
-   using var host=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice");
-   snapshot.Findings.Add(new("Default browser","HTTP ProgId","Configured",host?.GetValue("ProgId")?.ToString()??"Unavailable","Current-user Windows URL association evidence.",@"HKCU\...\UrlAssociations\http\UserChoice","Info"));
+   using var userChoice=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice");
+   snapshot.Findings.Add(new("Default browser","HTTP ProgId","Configured",userChoice?.GetValue("ProgId")?.ToString()??"Unavailable","Current-user Windows URL association evidence.",@"HKCU\...\UrlAssociations\http\UserChoice","Info"));
    // Each restore.json is one quarantine record not yet replayed, because RestoreLatest deletes a
    // record after a successful restore. For example, three cache moves and one restore leave a
    // count of two.
@@ -134,7 +134,7 @@ public sealed class ProductAdapter : IProductAdapter
  /// </summary>
  private static void ScanContentSettings(ScanSnapshot output,string browser,string profile)
  {
-  string prefs=Path.Combine(profile,"Preferences");if(!File.Exists(prefs))return;try{using var doc=JsonDocument.Parse(File.ReadAllText(prefs));if(!doc.RootElement.TryGetProperty("profile",out var p)||!p.TryGetProperty("content_settings",out var c)||!c.TryGetProperty("exceptions",out var ex))return;foreach(var item in ex.EnumerateObject())output.Findings.Add(new("Site permissions",$"{browser} • {item.Name}","Configured",item.Value.ValueKind==JsonValueKind.Object?item.Value.EnumerateObject().Count().ToString():"0","Count of stored site-specific exceptions. BrowserForge does not label each permission malicious.",prefs,"Info"));}catch{}
+  string prefs=Path.Combine(profile,"Preferences");if(!File.Exists(prefs))return;try{using var doc=JsonDocument.Parse(File.ReadAllText(prefs));if(!doc.RootElement.TryGetProperty("profile",out var p)||!p.TryGetProperty("content_settings",out var c)||!c.TryGetProperty("exceptions",out var exceptions))return;foreach(var item in exceptions.EnumerateObject())output.Findings.Add(new("Site permissions",$"{browser} • {item.Name}","Configured",item.Value.ValueKind==JsonValueKind.Object?item.Value.EnumerateObject().Count().ToString():"0","Count of stored site-specific exceptions. BrowserForge does not label each permission malicious.",prefs,"Info"));}catch{}
  }
  /// <summary>
  /// Browser names without a registry mapping return at once and produce no policy rows. Both hives
@@ -193,7 +193,7 @@ public sealed class ProductAdapter : IProductAdapter
   string root=target.Kind=="EXTENSION"?target.Path:Path.Combine(target.Path,"Extensions");if(!Directory.Exists(root))return new(false,"No Chromium extension folder exists for the selected target.","");
   // Uses the same pick-the-last-version-folder rule as the scan, capped at 1000 folders. Each
   // entry keeps the folder path so it can be matched back to disk.
-  var items=new List<object>();foreach(string direct in (target.Kind=="EXTENSION"?new[]{root}:SafeDirectories(root)).Take(1000)){string? version=SafeDirectories(direct).OrderByDescending(x=>x,StringComparer.OrdinalIgnoreCase).FirstOrDefault();var m=Manifest(version is null?null:Path.Combine(version,"manifest.json"));items.Add(new{Id=Path.GetFileName(direct),m.Name,m.Version,m.Permissions,Path=direct});}
+  var items=new List<object>();foreach(string directory in (target.Kind=="EXTENSION"?new[]{root}:SafeDirectories(root)).Take(1000)){string? version=SafeDirectories(directory).OrderByDescending(x=>x,StringComparer.OrdinalIgnoreCase).FirstOrDefault();var m=Manifest(version is null?null:Path.Combine(version,"manifest.json"));items.Add(new{Id=Path.GetFileName(directory),m.Name,m.Version,m.Permissions,Path=directory});}
   return WriteJson("extensions",target.Browser,items);
  }
  private static ToolResult PolicyReport(Target? target)
