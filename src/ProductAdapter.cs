@@ -155,7 +155,7 @@ public sealed class ProductAdapter : IProductAdapter
  private static ToolResult Backup(Target? target)
  {
   if(target?.Kind!="PROFILE"||!Directory.Exists(target.Path))return new(false,"Select a browser profile finding first.","");
-  Directory.CreateDirectory(Backups);string zip=Path.Combine(Backups,Safe(target.Browser+"-"+Path.GetFileName(target.Path))+"-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".zip");using var archive=ZipFile.Open(zip,ZipArchiveMode.Create);
+  Directory.CreateDirectory(Backups);string zip=Path.Combine(Backups,Sanitize(target.Browser+"-"+Path.GetFileName(target.Path))+"-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+".zip");using var archive=ZipFile.Open(zip,ZipArchiveMode.Create);
   // The list covers files from both profile layouts. Add skips any that are absent in this
   // profile, so a profile only gets entries for the files it actually has.
   foreach(string file in new[]{"Bookmarks","Bookmarks.bak","Preferences","Secure Preferences","extensions.json","prefs.js","user.js","containers.json","handlers.json"})Add(archive,Path.Combine(target.Path,file),file);
@@ -171,7 +171,7 @@ public sealed class ProductAdapter : IProductAdapter
   // Each run copies into a new timestamped folder with overwrite disabled. Only the three listed
   // files are considered, and copied counts how many existed. If none existed, the empty folder
   // still remains but the result is a failure.
-  Directory.CreateDirectory(Backups);string folder=Path.Combine(Backups,Safe(target.Browser+"-"+Path.GetFileName(target.Path))+"-bookmarks-"+DateTime.Now.ToString("yyyyMMdd-HHmmss"));Directory.CreateDirectory(folder);int copied=0;foreach(string file in new[]{"Bookmarks","Bookmarks.bak","places.sqlite"}){string source=Path.Combine(target.Path,file);if(File.Exists(source)){File.Copy(source,Path.Combine(folder,file),false);copied++;}}
+  Directory.CreateDirectory(Backups);string folder=Path.Combine(Backups,Sanitize(target.Browser+"-"+Path.GetFileName(target.Path))+"-bookmarks-"+DateTime.Now.ToString("yyyyMMdd-HHmmss"));Directory.CreateDirectory(folder);int copied=0;foreach(string file in new[]{"Bookmarks","Bookmarks.bak","places.sqlite"}){string source=Path.Combine(target.Path,file);if(File.Exists(source)){File.Copy(source,Path.Combine(folder,file),false);copied++;}}
   return copied>0?new(true,$"Backed up {copied} bookmark files. Cookies, history and passwords were excluded.",folder):new(false,"No supported bookmark files were found.","");
  }
  private static ToolResult ProfileReport(Target? target)
@@ -215,7 +215,7 @@ public sealed class ProductAdapter : IProductAdapter
  /// </summary>
  private static ToolResult WriteJson(string kind,string browser,object value)
  {
-  string folder=Path.Combine(SettingsStore.DataDirectory,"Evidence");Directory.CreateDirectory(folder);string file=Path.Combine(folder,$"{Safe(browser)}-{kind}-{DateTime.Now:yyyyMMdd-HHmmss}.json");File.WriteAllText(file,JsonSerializer.Serialize(value,new JsonSerializerOptions{WriteIndented=true}));return new(true,$"Browser {kind} evidence exported.",file);
+  string folder=Path.Combine(SettingsStore.DataDirectory,"Evidence");Directory.CreateDirectory(folder);string file=Path.Combine(folder,$"{Sanitize(browser)}-{kind}-{DateTime.Now:yyyyMMdd-HHmmss}.json");File.WriteAllText(file,JsonSerializer.Serialize(value,new JsonSerializerOptions{WriteIndented=true}));return new(true,$"Browser {kind} evidence exported.",file);
  }
  /// <summary>
  /// The process check comes before any move, because moving folders a running browser holds open
@@ -231,7 +231,7 @@ public sealed class ProductAdapter : IProductAdapter
   // "Service_Worker_CacheStorage".
   // If a move fails, restore.json is still written for the folders already moved, so RestoreLatest
   // can bring them back, and the error is passed on.
-  try{foreach(string source in CacheDirectories(target.Path).Where(Directory.Exists)){string destination=Path.Combine(folder,Safe(Path.GetRelativePath(target.Path,source)));Directory.Move(source,destination);moves.Add(new(source,destination));}}catch when(moves.Count>0){SaveRestore(folder,moves);throw;}
+  try{foreach(string source in CacheDirectories(target.Path).Where(Directory.Exists)){string destination=Path.Combine(folder,Sanitize(Path.GetRelativePath(target.Path,source)));Directory.Move(source,destination);moves.Add(new(source,destination));}}catch when(moves.Count>0){SaveRestore(folder,moves);throw;}
   // Otherwise restore.json is written only after the moves. A quarantine folder with no record is
   // not counted by the scan and cannot be picked by RestoreLatest.
   if(moves.Count==0)return new(false,"No supported cache folders were found.","");SaveRestore(folder,moves);return new(true,$"Quarantined {moves.Count} cache folders.",folder);
@@ -245,7 +245,7 @@ public sealed class ProductAdapter : IProductAdapter
   if(target?.Kind!="PROFILE"||!Directory.Exists(target.Path))return new(false,"Select a browser profile finding first.","");
   if(Running(target.Process))return new(false,$"Close {target.Browser} before quarantining its {label}.","");
   var moves=new List<MoveRecord>();string folder=NewQuarantine();
-  foreach(string relativePath in relative){string source=Path.Combine(target.Path,relativePath);if(Directory.Exists(source)){string destination=Path.Combine(folder,Safe(relativePath));Directory.Move(source,destination);moves.Add(new(source,destination));}}
+  foreach(string relativePath in relative){string source=Path.Combine(target.Path,relativePath);if(Directory.Exists(source)){string destination=Path.Combine(folder,Sanitize(relativePath));Directory.Move(source,destination);moves.Add(new(source,destination));}}
   if(moves.Count==0)return new(false,$"No supported {label} folder was found.","");SaveRestore(folder,moves);return new(true,$"Quarantined {moves.Count} {label} folder(s).",folder);
  }
  /// <summary>
@@ -381,7 +381,7 @@ public sealed class ProductAdapter : IProductAdapter
  /// Letters, digits, '-', '.' and '_' are kept, and every other character becomes '_'. For example,
  /// "Service Worker\CacheStorage" becomes "Service_Worker_CacheStorage".
  /// </summary>
- private static string Safe(string value)=>string.Concat(value.Select(c=>char.IsLetterOrDigit(c)||c=='-'||c=='.'||c=='_'?c:'_'));
+ private static string Sanitize(string value)=>string.Concat(value.Select(c=>char.IsLetterOrDigit(c)||c=='-'||c=='.'||c=='_'?c:'_'));
  /// <summary>
  /// Chromium chooses the extension, site-permission and profile-name rules. RootIsProfile makes
  /// Root the only profile.
