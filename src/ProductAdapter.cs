@@ -256,7 +256,7 @@ public sealed class ProductAdapter : IProductAdapter
  {
   if(target?.Kind!="EXTENSION"||!Directory.Exists(target.Path))return new(false,"Select an extension finding first.","");
   if(Running(target.Process))return new(false,$"Close {target.Browser} before quarantining an extension.","");
-  string folder=NewQuarantine();string destination=Path.Combine(folder,Path.GetFileName(target.Path));Directory.Move(target.Path,destination);SaveRestore(folder,new List<MoveRecord>{new MoveRecord(target.Path,destination)});
+  string folder=NewQuarantine();string destination=Path.Combine(folder,Path.GetFileName(target.Path));Directory.Move(target.Path,destination);SaveRestore(folder,new List<MoveRecord>{new(target.Path,destination)});
   return new(true,"Selected extension folder quarantined. The browser may restore managed or synchronized extensions.",folder);
  }
  /// <summary>
@@ -287,8 +287,8 @@ public sealed class ProductAdapter : IProductAdapter
  private static ToolResult OpenPrivate(Target? target)
  {
   if(target is null||string.IsNullOrWhiteSpace(target.Exe)||!File.Exists(target.Exe))return new(false,"Select an installed browser finding first.","");
-  // The non-Chromium entry gets "-private-window", the one name listed second gets "--private",
-  // and every other browser gets "--incognito".
+  // Firefox gets "-private-window", Opera gets "--private", and every other browser gets
+  // "--incognito".
   string argument=target.Browser=="Firefox"?"-private-window":target.Browser=="Opera"?"--private":"--incognito";
   Process.Start(new ProcessStartInfo(target.Exe,argument){UseShellExecute=true});return new(true,$"{target.Browser} private window requested.","");
  }
@@ -310,7 +310,7 @@ public sealed class ProductAdapter : IProductAdapter
   yield return new("Firefox","firefox",Path.Combine(roaming,@"Mozilla\Firefox\Profiles"),FindProgramFiles(@"Mozilla Firefox\firefox.exe"),false);
  }
  /// <summary>
- /// The non-Chromium root contains only profile folders, so every subfolder counts. Chromium roots
+ /// The Firefox root contains only profile folders, so every subfolder counts. Chromium roots
  /// also hold non-profile folders, so only "Default" and "Profile N" folders are accepted.
  /// </summary>
  private static IEnumerable<string> Profiles(Browser b){ if(b.RootIsProfile)return new[]{b.Root}; if(b.Name=="Firefox")return SafeDirectories(b.Root); return SafeDirectories(b.Root).Where(x=>Path.GetFileName(x)=="Default"||Path.GetFileName(x).StartsWith("Profile ",StringComparison.OrdinalIgnoreCase)); }
